@@ -259,7 +259,7 @@ namespace ApplicationUploader
 					try
 					{
 						Connection.Send( sendBuffer, 3, counter );
-						size = Connection.Receive( out sendBuffer, counter );
+						size = Connection.Receive( ref sendBuffer, counter );
 					}
 					catch( Exception )
 					{
@@ -297,7 +297,7 @@ namespace ApplicationUploader
 								try
 								{
 									Connection.Send( sendBuffer, 11, counter );
-									size = Connection.Receive( out sendBuffer, counter );
+									size = Connection.Receive( ref sendBuffer, counter );
 								}
 								catch( Exception )
 								{
@@ -340,7 +340,7 @@ namespace ApplicationUploader
 								try
 								{
 									Connection.Send( sendBuffer, 11, counter );
-									size = Connection.Receive( out sendBuffer, counter );
+									size = Connection.Receive( ref sendBuffer, counter );
 								}
 								catch( Exception )
 								{
@@ -400,7 +400,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send( sendBuffer, data_pos, counter );
-							size = Connection.Receive( out buffer, counter );
+							size = Connection.Receive( ref buffer, counter );
 						}
 						catch( Exception )
 						{
@@ -505,7 +505,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send(sendBuffer, data_pos, counter);
-							size = Connection.Receive(out buffer, counter);
+							size = Connection.Receive(ref buffer, counter);
 						}
 						catch (Exception)
 						{
@@ -598,7 +598,7 @@ namespace ApplicationUploader
 				try
 				{
 					Connection.Send(sendBuffer, 23, counter);
-					size = Connection.Receive(out buffer, counter);
+					size = Connection.Receive(ref buffer, counter);
 				}
 				catch (Exception)
 				{
@@ -645,7 +645,7 @@ namespace ApplicationUploader
 				try
 				{
 					Connection.Send( recvBuffer, 2, counter );
-					size = Connection.Receive( out recvBuffer, counter );
+					size = Connection.Receive( ref recvBuffer, counter );
 				}
 				catch( Exception )
 				{
@@ -734,7 +734,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send( recvBuffer, 6, counter );
-							size = Connection.Receive( out recvBuffer, counter );
+							size = Connection.Receive( ref recvBuffer, counter );
 						}
 						catch( Exception )
 						{
@@ -862,7 +862,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send( recvBuffer, 3, counter );
-							size = Connection.Receive( out recvBuffer, counter );
+							size = Connection.Receive( ref recvBuffer, counter );
 						}
 						catch( Exception )
 						{
@@ -918,7 +918,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send( recvBuffer, 3, counter );
-							size = Connection.Receive( out recvBuffer, counter );
+							size = Connection.Receive( ref recvBuffer, counter );
 						}
 						catch( Exception )
 						{
@@ -972,7 +972,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send( recvBuffer, 3, counter );
-							size = Connection.Receive( out recvBuffer, counter );
+							size = Connection.Receive( ref recvBuffer, counter );
 						}
 						catch( Exception )
 						{
@@ -1045,7 +1045,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send( recvBuffer, 3, counter );
-							size = Connection.Receive( out recvBuffer, counter );
+							size = Connection.Receive( ref recvBuffer, counter );
 						}
 						catch( Exception )
 						{
@@ -1083,7 +1083,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send( recvBuffer, 11, counter );
-							size = Connection.Receive( out recvBuffer, counter );
+							size = Connection.Receive( ref recvBuffer, counter );
 						}
 						catch( Exception )
 						{
@@ -1146,7 +1146,7 @@ namespace ApplicationUploader
 					try
 					{
 						Connection.Send( recvBuffer, 18, counter );
-						size = Connection.Receive( out recvBuffer, counter );
+						size = Connection.Receive( ref recvBuffer, counter );
 					}
 					catch( Exception )
 					{
@@ -1177,7 +1177,7 @@ namespace ApplicationUploader
 					try
 					{
 						Connection.Send( recvBuffer, 3, counter );
-						size = Connection.Receive( out recvBuffer, counter );
+						size = Connection.Receive( ref recvBuffer, counter );
 					}
 					catch( Exception )
 					{
@@ -1304,7 +1304,7 @@ namespace ApplicationUploader
 					try
 					{
 						Connection.Send( recvBuffer, 9, counter );
-						size = Connection.Receive( out recvBuffer, counter );
+						size = Connection.Receive( ref recvBuffer, counter );
 					}
 					catch( Exception )
 					{
@@ -1352,7 +1352,7 @@ namespace ApplicationUploader
 						try
 						{
 							Connection.Send( recvBuffer, len + 7, counter );
-							size = Connection.Receive( out recvBuffer, counter );
+							size = Connection.Receive( ref recvBuffer, counter );
 						}
 						catch( Exception )
 						{

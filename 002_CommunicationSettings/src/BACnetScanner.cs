@@ -173,9 +173,9 @@ namespace CommunicationSettings
                                         bacNetForm.Invoke(bacNetMethod, retDev);
                                         if (BACnetDevice.DevicesList.Contains(retDev))
                                         {
-                                            // This wait does not set the device's counter to 3, so
-                                            // a device that answers here may be asked again on a
-                                            // later pass.
+                                            // As in the first receive, an answer sets the counter
+                                            // to 3, so the device is not asked again.
+                                            deviceDetailResult[BACnetDevice.DevicesList.IndexOf(retDev)] = 3;
                                             --count;
                                         }
                                     }

@@ -231,7 +231,8 @@ namespace Communication
 	{
 		Serial,
 		TCPUDP,
-		BACnetIP
+		BACnetIP,
+		Local
 	};
 
 	public enum TCPUDPModeType
