@@ -1462,7 +1462,7 @@ namespace ApplicationUploader
 		{
 			try
 			{
-				Process.Start(Application.StartupPath + @"\CommunicationSettings.exe");
+				Process.Start(Path.Combine(Application.StartupPath, "CommunicationSettings.exe"));
 			}
 			catch( Exception ex )
 			{

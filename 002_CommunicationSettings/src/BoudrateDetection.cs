@@ -131,8 +131,8 @@ namespace CommunicationSettings
 
 			try
 			{
-				// wait form to be visible
-				while ( !this.Visible );
+				// wait form to be visible, with its window made (Mono shows it visible before)
+				while ( !this.Visible || !this.IsHandleCreated );
 
 				this.Invoke( updateInfo, new object[] { "Detecting..." } );
 
