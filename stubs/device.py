@@ -195,7 +195,7 @@ class Device:
             return f[:3]
         return self.error(f, 1, 'unknown upload command')
 
-    # ---- BACnet/IP (layout: /work/notes/wire-spec.md) ----
+    # ---- BACnet/IP (ASHRAE 135 encodings, as 003_Communication/src/BACnet.cs writes and reads them) ----
     def bacnet(self, p):
         if len(p) < 7 or p[0] != 0x81 or p[1] not in (0x0A, 0x0B) or p[4] != 1 or p[5] & 0x80:
             return None

@@ -40,6 +40,58 @@ namespace ControllerTools.Tests
 		}
 
 		[Fact]
+		public void AnAnswerWithAWrongCrcIsRefused()
+		{
+			Configuration.Current = new CurrentConfiguration();
+			Configuration.Current.ComMode = ComModeType.TCPUDP;
+			Configuration.Current.RemoteAddr = "127.0.0.4";
+			Configuration.Current.TcpUdpPort = 15099;
+			var device = new TcpListener(IPAddress.Parse("127.0.0.4"), 15099);
+			device.Start();
+			try
+			{
+				Assert.True(Connection.ComOpen(false));
+				using (Socket s = device.AcceptSocket())
+				{
+					byte[] buffer = new byte[Connection.MAX_BUFF_LEN];
+					buffer[0] = 1;
+					buffer[1] = 0x11;
+					Connection.Send(buffer, 2, 0);
+					byte[] request = new byte[4];
+					s.Receive(request);
+					request[3] ^= 1;
+					s.Send(request);
+					Assert.Equal(-4, Connection.Receive(ref buffer, 0));
+				}
+			}
+			finally
+			{
+				Connection.Close();
+				device.Stop();
+			}
+		}
+
+		[Fact]
+		public void BACnetDecodersPassOverOtherPacketsAndRefuseTruncatedOnes()
+		{
+			byte[] whoIs = new byte[1500];
+			int length = BACnetDevice.EncodeWhoIs(ref whoIs, -1, -1);
+			byte[] frame = new byte[Connection.MAX_BUFF_LEN];
+			byte invokeId = 0;
+			bool isIAm = true;
+			Assert.Equal(0, BACnetPrivateTransfer.DecodePrivateTransfer(whoIs, length, ref frame, ref invokeId));
+			Assert.Null(BACnetDevice.DecodeIAm(whoIs, "127.0.0.2", ref isIAm));
+			Assert.False(isIAm);
+
+			// an ACK of a private transfer whose octet string ends early
+			byte[] ack = { 0x81, 0x0A, 0, 19, 0x01, 0x00, 0x30, 7, 0x12, 0x0A, 0x01, 0x04, 0x19, 0x01, 0x2E, 0x65, 10, 1, 2 };
+			Assert.Throws<BACnet.Exceptions.PacketTruncatedException>(() => BACnetPrivateTransfer.DecodePrivateTransfer(ack, ack.Length, ref frame, ref invokeId));
+			ack[16] = 2;
+			Assert.Equal(2, BACnetPrivateTransfer.DecodePrivateTransfer(ack, ack.Length, ref frame, ref invokeId));
+			Assert.Equal(7, invokeId);
+		}
+
+		[Fact]
 		public void ConfigurationIsWrittenReadBackAndDeleted()
 		{
 			string file = Harness.NewFolder() + "/Communication.cnf";

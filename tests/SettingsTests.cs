@@ -111,7 +111,7 @@ namespace ControllerTools.Tests
 		{
 			using (var h = new Harness())
 			{
-				h.Device("--link bacnet --host 127.0.0.2 --instance 21 --name FIRST --firmware F1 --model M1");
+				h.Device("--link bacnet --host 127.0.0.2 --instance 9 --name FIRST --firmware F1 --model M1");
 				h.Device("--link bacnet --host 127.0.0.3 --instance 300 --name SECOND --firmware F2 --model M2");
 				// the window opens on the BACnet/IP tab, where a user clicks the list's columns
 				Configuration.Current.ComMode = ComModeType.BACnetIP;
@@ -123,6 +123,7 @@ namespace ControllerTools.Tests
 				Harness.Click(form, "buttonScan");
 				Assert.True(Harness.WaitFor(() => list.Items.Count == 2 && Control<Button>(form, "buttonScan").Enabled, 30));
 				var columnClick = form.GetType().GetMethod("listViewDevices_ColumnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				// instances sort as numbers: 300 before 9 in descending order
 				for (int i = 0; i < 2; i++)
 					Harness.Ui(form, () => columnClick.Invoke(form, new object[] { list, new ColumnClickEventArgs(1) }));
 				Assert.True(Harness.WaitFor(() => list.Items[0].SubItems[1].Text == "300", 10), string.Join("|", list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text)));
@@ -133,7 +134,7 @@ namespace ControllerTools.Tests
 				Harness.Click(form, "buttonOK");
 				Assert.True(Harness.WaitFor(() => form.IsDisposed, 10));
 				Configuration.readConfiguration(Harness.ConfigFile);
-				Assert.Equal(new uint[] { 21 }, Configuration.Current.Devices.Where(d => d.Marked).Select(d => d.Instance));
+				Assert.Equal(new uint[] { 9 }, Configuration.Current.Devices.Where(d => d.Marked).Select(d => d.Instance));
 			}
 		}
 	}

@@ -172,6 +172,7 @@ namespace ControllerTools.Tests
 
 		[Theory]
 		[InlineData("no device", "Can't connect to device!")]
+		[InlineData("empty name", "Device name is empty.")]
 		[InlineData("project.inf", "Connected device is different then project!")]
 		[InlineData("other device", "Connected device is different then project!")]
 		[InlineData("project.bin", "Can't find compiled program!")]
@@ -179,7 +180,7 @@ namespace ControllerTools.Tests
 		{
 			using (var h = new Harness())
 			{
-				h.Link("tcp-server", "--name APP6 --addr " + (fault == "no device" ? 2 : 1));
+				h.Link("tcp-server", (fault == "empty name" ? "--name=" : "--name APP6") + " --addr " + (fault == "no device" ? 2 : 1));
 				string app = Application(fault == "other device" ? "APP7" : "APP6");
 				if (fault.Contains("."))
 					File.Delete(app + "/" + fault);
