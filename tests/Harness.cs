@@ -182,6 +182,12 @@ namespace ControllerTools.Tests
 			return host;
 		}
 
+		/// <summary>Runs code on the UI thread without waiting for it.</summary>
+		public static void OnUi(Action a)
+		{
+			ui.BeginInvoke(a);
+		}
+
 		/// <summary>Creates a window on the UI thread and shows it.</summary>
 		public static Form Show(Func<Form> make)
 		{
@@ -196,9 +202,8 @@ namespace ControllerTools.Tests
 
 		void Watch()
 		{
-			while (!stop)
+			for (Thread.Sleep(100); !stop; Thread.Sleep(100))
 			{
-				Thread.Sleep(100);
 				Form[] forms;
 				try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
 				catch (Exception) { continue; }
@@ -216,6 +221,7 @@ namespace ControllerTools.Tests
 		public void Dispose()
 		{
 			stop = true;
+			watcher.Join();
 			foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
 			{
 				try { f.BeginInvoke(new Action(f.Close)); }

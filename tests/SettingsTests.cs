@@ -92,6 +92,7 @@ namespace ControllerTools.Tests
 				SetNewBoudrate dialog = Harness.OpenForm<SetNewBoudrate>();
 				Harness.Click(dialog, "buttonDetect");
 				Assert.True(Harness.WaitFor(() => h.Said("Boudrate detected as 9600"), 30), string.Join("|", h.Messages));
+				Assert.True(Harness.WaitFor(() => Control<ComboBox>(dialog, "comboBoxBoudrate").SelectedIndex == 2, 10));
 				Harness.Ui(dialog, () => dialog.comboBoxSetBoudrate.SelectedIndex = 4);
 				Harness.Click(dialog, "buttonSet");
 				Assert.True(Harness.WaitFor(() => h.Said("19.2k boudrate has been set"), 10));

@@ -83,6 +83,26 @@ namespace ControllerTools.Tests
 			}
 		}
 
+		[Fact]
+		public void CommandLineStartWithoutConfigurationShowsTheErrorAndEnds()
+		{
+			using (var h = new Harness())
+			{
+				File.Delete(Harness.ConfigFile);
+				Exception error = null;
+				bool ended = false;
+				Harness.OnUi(() =>
+				{
+					try { typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { Harness.NewFolder() } }); }
+					catch (Exception e) { error = e; }
+					ended = true;
+				});
+				Assert.True(Harness.WaitFor(() => ended, 30));
+				Assert.Null(error);
+				Assert.Contains("Communication.cnf", h.Messages.Single());
+			}
+		}
+
 		[Theory]
 		[InlineData("serial")]
 		[InlineData("usb")]

@@ -19,7 +19,11 @@ namespace ApplicationUploader
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 
-			Application.Run( new MainForm( args ) );
+			MainForm mainForm = new MainForm( args );
+			// With a folder given, the form starts the upload at once, and disposes itself when the
+			// configuration can't be read.
+			if ( !mainForm.IsDisposed )
+				Application.Run( mainForm );
 		}
 	}
 }
