@@ -13,8 +13,8 @@ using Communication;
 namespace ControllerTools.Tests
 {
 	/// <summary>
-	/// Starts device stand-ins (stubs/device.py) and runs the programs' windows on a UI thread of
-	/// their own, closing every message box they show and keeping its text.
+	/// Starts device stand-ins (stubs/device.py) and runs the programs' windows on one UI thread,
+	/// closing every message box they show and keeping its text.
 	/// </summary>
 	public class Harness : IDisposable
 	{
@@ -170,7 +170,6 @@ namespace ControllerTools.Tests
 			var thread = new Thread(() =>
 			{
 				host = new Control();
-				host.CreateControl();
 				IntPtr handle = host.Handle;
 				ready.Set();
 				Application.Run();
