@@ -322,10 +322,15 @@ namespace ApplicationUploader
 							// pass over the file.
 							if( tries == 0 )
 							{
-								SoftPass softPassForm = new SoftPass();
-								softPassForm.ShowDialog();
-								strPassword = softPassForm.GetPassword();
-								softPassForm.Dispose();
+								// The dialog runs on the window's thread, as every other window of the
+								// upload does.
+								Invoke( ( MethodInvoker )delegate
+								{
+									SoftPass softPassForm = new SoftPass();
+									softPassForm.ShowDialog();
+									strPassword = softPassForm.GetPassword();
+									softPassForm.Dispose();
+								} );
 							}
 							int tr0 = 0;
 							do
