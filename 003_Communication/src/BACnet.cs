@@ -444,49 +444,40 @@ namespace BACnet
 				return BACNET_COMMUNICATE.NOT_AN_ANSWER;
 			byte invokeId = buffer[i + 1];
 
-			lock (requests)
-			{
-				Request r;
-				if (!requests.TryGetValue(invokeId, out r))
-					return BACNET_COMMUNICATE.UNKNOWN_INVOKE_ID;
-				requests.Remove(invokeId);
-				device = r.Device;
-				obj = r.Object;
-			}
+			Request r;
+			if (!requests.TryGetValue(invokeId, out r))
+				return BACNET_COMMUNICATE.UNKNOWN_INVOKE_ID;
+			requests.Remove(invokeId);
+			device = r.Device;
+			obj = r.Object;
 			return BACNET_COMMUNICATE.OK;
 		}
 
 		// New invoke ID for a request to device (and obj); replaces the one it had
 		internal static byte Add(BACnetDevice device, BACnetObject obj)
 		{
-			lock (requests)
+			foreach (KeyValuePair<byte, Request> p in requests)
 			{
-				foreach (KeyValuePair<byte, Request> p in requests)
+				if (p.Value.Device == device && p.Value.Object == obj)
 				{
-					if (p.Value.Device == device && p.Value.Object == obj)
-					{
-						requests.Remove(p.Key);
-						break;
-					}
+					requests.Remove(p.Key);
+					break;
 				}
-				// skip the IDs still waiting (all 256 waiting: the next one is reused)
-				for (int k = 0; k < 256 && requests.ContainsKey(nextId); k++)
-					nextId++;
-				byte id = nextId++;
-				Request r = new Request();
-				r.Device = device;
-				r.Object = obj;
-				requests[id] = r;
-				return id;
 			}
+			// skip the IDs still waiting (all 256 waiting: the next one is reused)
+			for (int k = 0; k < 256 && requests.ContainsKey(nextId); k++)
+				nextId++;
+			byte id = nextId++;
+			Request r = new Request();
+			r.Device = device;
+			r.Object = obj;
+			requests[id] = r;
+			return id;
 		}
 
 		internal static void Clear()
 		{
-			lock (requests)
-			{
-				requests.Clear();
-			}
+			requests.Clear();
 		}
 	}
 
