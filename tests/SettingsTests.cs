@@ -83,7 +83,8 @@ namespace ControllerTools.Tests
 		{
 			using (var h = new Harness())
 			{
-				h.Link("serial", "");
+				// detection tries 14.4k (no B constant) on the way
+				h.Link("serial", "--speed 19200");
 				Configuration.Current.SerialSpeed = 9;
 				Configuration.writeConfiguration(Harness.ConfigFile);
 				Form form = Open(h);
@@ -91,17 +92,17 @@ namespace ControllerTools.Tests
 				Assert.True(Harness.WaitFor(() => Harness.OpenForm<SetNewBoudrate>() != null, 10));
 				SetNewBoudrate dialog = Harness.OpenForm<SetNewBoudrate>();
 				Harness.Click(dialog, "buttonDetect");
-				Assert.True(Harness.WaitFor(() => h.Said("Boudrate detected as 9600"), 30), string.Join("|", h.Messages));
-				Assert.True(Harness.WaitFor(() => Control<ComboBox>(dialog, "comboBoxBoudrate").SelectedIndex == 2, 10));
-				Harness.Ui(dialog, () => dialog.comboBoxSetBoudrate.SelectedIndex = 4);
+				Assert.True(Harness.WaitFor(() => h.Said("Boudrate detected as 19.2k"), 30), string.Join("|", h.Messages));
+				Assert.True(Harness.WaitFor(() => Control<ComboBox>(dialog, "comboBoxBoudrate").SelectedIndex == 4, 10));
+				Harness.Ui(dialog, () => dialog.comboBoxSetBoudrate.SelectedIndex = 5);
 				Harness.Click(dialog, "buttonSet");
-				Assert.True(Harness.WaitFor(() => h.Said("19.2k boudrate has been set"), 10));
-				Assert.True(Harness.WaitFor(() => Control<ComboBox>(form, "comboBoxSpeed").SelectedIndex == 4, 10));
+				Assert.True(Harness.WaitFor(() => h.Said("28.8k boudrate has been set"), 10));
+				Assert.True(Harness.WaitFor(() => Control<ComboBox>(form, "comboBoxSpeed").SelectedIndex == 5, 10));
 
-				Configuration.Current.SerialSpeed = 4;
+				Configuration.Current.SerialSpeed = 5;
 				Assert.True(Connection.ComOpen(false));
 				Assert.Equal(18, Harness.Ask(1, 0x11).Length);
-				Configuration.Current.SerialSpeed = 2;
+				Configuration.Current.SerialSpeed = 4;
 				Assert.True(Connection.ComOpen(false));
 				Assert.Empty(Harness.Ask(1, 0x11));
 			}
