@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -35,7 +34,6 @@ namespace ControllerTools.Tests
 				Assert.Equal("LINK", Encoding.ASCII.GetString(answer, 7, 11).TrimEnd('\0'));
 				// A frame to another address gets no answer.
 				Assert.Empty(Harness.Ask(4, 0x11));
-				Connection.Close();
 			}
 		}
 
@@ -51,8 +49,10 @@ namespace ControllerTools.Tests
 			try
 			{
 				Assert.True(Connection.ComOpen(false));
+				Assert.True(Harness.WaitFor(device.Pending, 5));
 				using (Socket s = device.AcceptSocket())
 				{
+					s.ReceiveTimeout = 5000;
 					byte[] buffer = new byte[Connection.MAX_BUFF_LEN];
 					buffer[0] = 1;
 					buffer[1] = 0x11;
@@ -120,6 +120,7 @@ namespace ControllerTools.Tests
 			Configuration.Current.BACnetTimeout = 2000;
 			using (var device = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.5"), 47808)))
 			{
+				device.Client.ReceiveTimeout = 5000;
 				Assert.True(Connection.ComOpen(false));
 				var program = new IPEndPoint(IPAddress.Loopback, 47808);
 				string[] parts = { "first ", "second ", "third" };

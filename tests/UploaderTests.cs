@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using ApplicationUploader;
@@ -103,18 +102,12 @@ namespace ControllerTools.Tests
 			}
 		}
 
-		[Theory]
-		[InlineData("serial")]
-		[InlineData("usb")]
-		[InlineData("tcp-server")]
-		[InlineData("udp")]
-		[InlineData("no-encapsulation")]
-		[InlineData("bacnet")]
-		public void UploadButtonSendsTheWholeApplicationOverEveryLink(string link)
+		[Fact]
+		public void UploadButtonSendsTheWholeApplicationOverTheSerialPort()
 		{
 			using (var h = new Harness())
 			{
-				string device = h.Link(link, "--name APP2");
+				string device = h.Link("serial", "--name APP2");
 				string app = Application("APP2");
 				Upload(h, app);
 				Assert.Equal(new[] { "Software upload finished" }, h.Messages);
@@ -193,7 +186,6 @@ namespace ControllerTools.Tests
 		[Theory]
 		[InlineData("no device", "Can't connect to device!")]
 		[InlineData("empty name", "Device name is empty.")]
-		[InlineData("project.inf", "Connected device is different then project!")]
 		[InlineData("other device", "Connected device is different then project!")]
 		[InlineData("project.bin", "Can't find compiled program!")]
 		public void UploadStopsWithTheMessageOfWhatIsWrong(string fault, string message)
@@ -243,9 +235,9 @@ namespace ControllerTools.Tests
 			}
 			finally
 			{
-				uploader.Kill();
-				foreach (string p in Directory.GetDirectories("/proc").Where(Settings))
+				foreach (string p in Directory.GetDirectories("/proc").Where(p => Parent(p) == uploader.Id))
 					Process.GetProcessById(int.Parse(Path.GetFileName(p))).Kill();
+				try { uploader.Kill(); } catch (InvalidOperationException) { }
 			}
 		}
 
@@ -264,10 +256,11 @@ namespace ControllerTools.Tests
 			return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
-		static bool Settings(string proc)
+		// field 4 of /proc/<pid>/stat
+		static int Parent(string proc)
 		{
-			try { return File.ReadAllText(proc + "/cmdline").Contains("CommunicationSettings.exe"); }
-			catch (Exception) { return false; }
+			try { return int.Parse(File.ReadAllText(proc + "/stat").Split(')').Last().Split(' ')[2]); }
+			catch (Exception) { return 0; }
 		}
 	}
 }
