@@ -1,7 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using BACnet;
 using Communication;
@@ -109,6 +112,24 @@ namespace ControllerTools.Tests
 			Configuration.deleteConfiguration(file);
 			Assert.ThrowsAny<Exception>(() => Configuration.readConfiguration(file));
 			Assert.Equal(new CurrentConfiguration().RemoteAddr, Configuration.Current.RemoteAddr);
+
+			// a file that holds anything but a configuration makes none of it
+			using (FileStream f = File.Create(file))
+				new BinaryFormatter().Serialize(f, new NotAConfiguration());
+			Assert.Throws<SerializationException>(() => Configuration.readConfiguration(file));
+			Assert.False(NotAConfiguration.Made);
+		}
+
+		[Serializable]
+		class NotAConfiguration
+		{
+			public static bool Made;
+
+			[OnDeserialized]
+			void Deserialized(StreamingContext context)
+			{
+				Made = true;
+			}
 		}
 
 		[Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Communication
@@ -21,6 +23,7 @@ namespace Communication
             {
                 s = File.OpenRead(filename);
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new ConfigurationBinder();
                 Current = (CurrentConfiguration)bf.Deserialize(s);
                 
                 s.Close();
@@ -48,7 +51,7 @@ namespace Communication
 
             try
             {
-                s = File.Open(filename, FileMode.OpenOrCreate);
+                s = File.Open(filename, FileMode.Create);
                 BinaryFormatter bf = new BinaryFormatter();
                 bf.Serialize(s, Current);
                 
@@ -81,6 +84,23 @@ namespace Communication
             return;
         }
 
+        /// <summary> 
+        /// Lets the configuration file make only the configuration's own types
+        /// </summary> 
+        class ConfigurationBinder : SerializationBinder
+        {
+            static readonly Type[] types = { typeof(CurrentConfiguration), typeof(ComModeType), typeof(TCPUDPModeType), typeof(DeviceCom), typeof(BACnet.BACNET_ADDRESS) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in types)
+                {
+                    if (type.FullName == typeName && type.Assembly.GetName().Name == new AssemblyName(assemblyName).Name)
+                        return type;
+                }
+                throw new SerializationException("Unexpected type in configuration file: " + typeName);
+            }
+        }
 
     }
 }

@@ -425,7 +425,7 @@ namespace Communication
                         tcpClient.ReceiveTimeout = Delay;
                         tcpClient.SendTimeout = Delay;
                         //3 second out max at connection
-                        IAsyncResult asynchronousResult = tcpClient.BeginConnect(Dns.GetHostAddresses(remoteAddr)[0], IPport, null, null);
+                        IAsyncResult asynchronousResult = tcpClient.BeginConnect(Array.Find(Dns.GetHostAddresses(remoteAddr), a => a.AddressFamily == AddressFamily.InterNetwork), IPport, null, null);
                         if (!asynchronousResult.AsyncWaitHandle.WaitOne(3000, false))  //3 seconds out
                         {
                             tcpClient.Close();
@@ -436,7 +436,7 @@ namespace Communication
                     case TCPUDPModeType.UDP:
                         socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                         socket.Bind(new IPEndPoint(IPAddress.Parse(localAddr), IPport));
-                        endPointRemote = new IPEndPoint(Dns.GetHostAddresses(remoteAddr)[0], IPport);
+                        endPointRemote = new IPEndPoint(Array.Find(Dns.GetHostAddresses(remoteAddr), a => a.AddressFamily == AddressFamily.InterNetwork), IPport);
                         socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, Delay);
                         socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, Delay);
                         break;
@@ -708,7 +708,8 @@ namespace Communication
                                         return 0;
                                     }
                                     byte[] buffudp = new Byte[1500]; //one ethernet UDP packet
-                                    currbyte = (UInt32)socket.ReceiveFrom(buffudp, ref endPointRemote);
+                                    EndPoint endPoint = new IPEndPoint(IPAddress.Any, 0);
+                                    currbyte = (UInt32)socket.ReceiveFrom(buffudp, ref endPoint);
                                     byte f = 0;
                                     currbyte = (UInt32)BACnetPrivateTransfer.DecodePrivateTransfer(buffudp, (int)currbyte, ref buff, ref f);
                                     if (f != invokeId)
@@ -922,7 +923,8 @@ namespace Communication
                                         return 0;
                                     }
                                     byte[] buffudp = new Byte[1500]; //one ethernet UDP packet
-                                    currbyte = (UInt32)socket.ReceiveFrom(buffudp, ref endPointRemote);
+                                    EndPoint endPoint = new IPEndPoint(IPAddress.Any, 0);
+                                    currbyte = (UInt32)socket.ReceiveFrom(buffudp, ref endPoint);
                                     currbyte = (UInt32)BACnetPrivateTransfer.DecodePrivateTransfer(buffudp, (int)currbyte, ref buff, ref invokeId);
                                     if (currbyte != 0)
                                         break;
@@ -1068,14 +1070,14 @@ namespace Communication
         /// <returns>None</returns> 
         public static void BACnetSendPDU(string ip, byte[] BIPbuff, int lb)
         {
-            endPointRemote = new IPEndPoint(IPAddress.Parse(ip), BACnetPort);
+            EndPoint endPoint = new IPEndPoint(IPAddress.Parse(ip), BACnetPort);
  
             try
             {
 
                 if (socket != null)
                 {
-                    socket.SendTo(BIPbuff, (int)lb, SocketFlags.None, endPointRemote);
+                    socket.SendTo(BIPbuff, (int)lb, SocketFlags.None, endPoint);
                 }
             }
             catch (Exception)
@@ -1092,7 +1094,7 @@ namespace Communication
         /// <returns>Length of pdu</returns> 
         public static int BACnetReceivePDU(ref byte[] BIPbuff, ref string ip)
         {
-            endPointRemote = new IPEndPoint(IPAddress.Any, BACnetPort);
+            EndPoint endPoint = new IPEndPoint(IPAddress.Any, BACnetPort);
             int result = 0;
     
             try
@@ -1100,14 +1102,14 @@ namespace Communication
                 int t1 = System.Environment.TickCount;
                 do
                 {
-                    result = socket.ReceiveFrom(BIPbuff, ref endPointRemote);
-                    ip = ((IPEndPoint)endPointRemote).Address.ToString();
-                } while (result > 0 && ((IPEndPoint)socket.LocalEndPoint).Address.Equals(((IPEndPoint)endPointRemote).Address)
+                    result = socket.ReceiveFrom(BIPbuff, ref endPoint);
+                    ip = ((IPEndPoint)endPoint).Address.ToString();
+                } while (result > 0 && ((IPEndPoint)socket.LocalEndPoint).Address.Equals(((IPEndPoint)endPoint).Address)
                             && (System.Environment.TickCount - t1) < Delay);
             }
             catch (Exception)
             {
-
+                result = 0;
             }
 
             return result;
