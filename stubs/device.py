@@ -49,6 +49,9 @@ class Device:
         self.save_regs()
         self.instance = a.instance if a.instance is not None else 1000 + a.addr
         self.props = {77: a.name, 44: a.firmware, 70: a.model, 12: a.software, 28: a.description}
+        # --silent HEX[:COUNT]: no answer to the first COUNT (default every) frames that begin, after
+        # the address, with those bytes, as when frames are lost on the line
+        self.silent = {bytes.fromhex(s.split(':')[0]): int(s.split(':')[1]) if ':' in s else -1 for s in a.silent}
 
     def save(self, name, data, how='wb', offset=None):
         with open(os.path.join(self.out, name), how) as f:
@@ -87,6 +90,11 @@ class Device:
         if len(f) < 2 or f[0] != self.addr:
             self.note = '(not for me)'
             return None
+        for key, left in self.silent.items():
+            if left and f[1:].startswith(key):
+                self.silent[key] = left - 1
+                self.note = '(lost, --silent)'
+                return None
         a, fn, d = f[0], f[1], f[2:]
         if fn in LENGTHS and len(f) != LENGTHS[fn] or fn == 0x10 and len(f) < 7:
             return self.error(f, 3, 'bad length')
@@ -351,6 +359,7 @@ def main():
     ap.add_argument('--software', default='1.0')
     ap.add_argument('--description', default='Stand-in controller device for tests')
     ap.add_argument('--registers', type=int, default=300, help='number of holding registers')
+    ap.add_argument('--silent', action='append', default=[], help='HEX[:COUNT]: frames (after the address) left unanswered')
     a = ap.parse_args()
     a.out = a.out or tempfile.mkdtemp(prefix='device-')
     os.makedirs(a.out, exist_ok=True)

@@ -48,7 +48,7 @@ namespace ControllerTools.Tests
 		}
 
 		/// <summary>Opens the uploader with no argument, sets the folder and presses UPLOAD.</summary>
-		static Form Upload(Harness h, string app, string checkBox = null)
+		static Form Upload(Harness h, string app, string checkBox = null, int clicks = 1)
 		{
 			Configuration.writeConfiguration(Harness.ConfigFile);
 			Form form = Harness.Show(() => new MainForm(new string[0]));
@@ -58,17 +58,20 @@ namespace ControllerTools.Tests
 				if (checkBox != null)
 					((CheckBox)Harness.Get(form, checkBox)).Checked = true;
 			});
-			Harness.Click(form, "buttonUpdate");
+			for (int i = 0; i < clicks; i++)
+				Harness.Click(form, "buttonUpdate");
 			Assert.True(Harness.WaitFor(() => h.Said("Software upload finished"), 120), string.Join("|", h.Messages));
 			return form;
 		}
 
-		[Fact]
-		public void CommandLineUploadRestoresTheSettingsAndClosesTheWindow()
+		[Theory]
+		[InlineData("")]
+		[InlineData(" --silent 03:1")] // the first read of the settings is lost
+		public void CommandLineUploadRestoresTheSettingsAndClosesTheWindow(string device)
 		{
 			using (var h = new Harness())
 			{
-				string device = h.Link("tcp-client", "--name APP1");
+				device = h.Link("tcp-client", "--name APP1" + device);
 				byte[] registers = File.ReadAllBytes(device + "/registers.bin");
 				string app = Application("APP1");
 				Configuration.writeConfiguration(Harness.ConfigFile);
@@ -109,7 +112,8 @@ namespace ControllerTools.Tests
 			{
 				string device = h.Link("serial", "--name APP2");
 				string app = Application("APP2");
-				Upload(h, app);
+				// a second click while the upload runs starts no second one
+				Upload(h, app, null, 2);
 				Assert.Equal(new[] { "Software upload finished" }, h.Messages);
 				AssertUploaded(app, device, Files);
 			}
@@ -152,6 +156,7 @@ namespace ControllerTools.Tests
 		[InlineData("secret", null, null)]
 		[InlineData("wrong", null, "Probably password is incorrect.")]
 		[InlineData(null, "secret", null)]
+		[InlineData("secret", "wrong", null)]
 		public void PasswordIsTakenFromTheSettingsOrAskedFor(string typed, string configured, string error)
 		{
 			using (var h = new Harness())
@@ -188,11 +193,12 @@ namespace ControllerTools.Tests
 		[InlineData("empty name", "Device name is empty.")]
 		[InlineData("other device", "Connected device is different then project!")]
 		[InlineData("project.bin", "Can't find compiled program!")]
+		[InlineData("images", "PNG images upload error!")]
 		public void UploadStopsWithTheMessageOfWhatIsWrong(string fault, string message)
 		{
 			using (var h = new Harness())
 			{
-				h.Link("tcp-server", (fault == "empty name" ? "--name=" : "--name APP6") + " --addr " + (fault == "no device" ? 2 : 1));
+				h.Link("tcp-server", (fault == "empty name" ? "--name=" : "--name APP6") + " --addr " + (fault == "no device" ? 2 : 1) + (fault == "images" ? " --silent 7f0b" : ""));
 				string app = Application(fault == "other device" ? "APP7" : "APP6");
 				if (fault.Contains("."))
 					File.Delete(app + "/" + fault);
@@ -242,12 +248,12 @@ namespace ControllerTools.Tests
 		}
 
 		/// <summary>The visible window of that very name (xdotool's search ignores case).</summary>
-		static string Window(string name)
+		internal static string Window(string name)
 		{
 			return Xdotool("search --onlyvisible --name \"" + name + "\"").FirstOrDefault(w => Xdotool("getwindowname " + w).FirstOrDefault() == name);
 		}
 
-		static string[] Xdotool(string args)
+		internal static string[] Xdotool(string args)
 		{
 			var info = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
 			Process p = Process.Start(info);

@@ -56,7 +56,7 @@ namespace ApplicationUploader
 
             // Command-line arguments: the first is the application folder, quoted or not. A second
             // argument of "1" selects HMI only, and a third of "1" restores settings after upload.
-            if (args != null && args.Length > 0)
+            if (args != null && args.Length > 0 && args[0].Length > 0)
             {
                 textBoxPath.Text = args[0];
 
@@ -183,6 +183,10 @@ namespace ApplicationUploader
 
         private void buttonUpdate_Click(object sender, EventArgs e)
         {
+            // one upload at a time: the connection is shared
+            if (thread != null && thread.IsAlive)
+                return;
+
             textBoxLog.Text = "";
 
             try
@@ -216,20 +220,22 @@ namespace ApplicationUploader
 			// counter goes with every Send/Receive pair and grows by one per exchange, wrapping
 			// from 255 to 0. It is not reset between passes within one call.
 			byte counter = 0;
+			// kept over the passes, in which the dialog is not shown again
+			String strPassword = "";
 			do
 			{
 				FileStream fs = null;
 				FileInfo fi;
 				try
 				{
-					fs = new FileStream( file + ".bin", FileMode.Open );
+					fs = new FileStream( file + ".bin", FileMode.Open, FileAccess.Read );
 					fi = new FileInfo( file + ".bin" );
 				}
 				catch( Exception )
 				{
 					try
 					{
-						fs = new FileStream( file + ".hex", FileMode.Open );
+						fs = new FileStream( file + ".hex", FileMode.Open, FileAccess.Read );
 						fi = new FileInfo( file + ".hex" );
 					}
 					catch( Exception )
@@ -248,7 +254,6 @@ namespace ApplicationUploader
 				byte[] buffer = new byte[ 2048 ];
 				byte[] sendBuffer = new byte[ 2048 ];
 				int size, i;
-				String strPassword = "";
 				int tr = 0;
 				byte seq = 0;
 				do
@@ -304,7 +309,8 @@ namespace ApplicationUploader
 									size = 0;
 								}
 								counter++;
-								if( size == 3 && sendBuffer[ 1 ] < 0x80 )
+								// a refusal (error 4 or 3) ends these tries: the dialog below asks
+								if( size == 3 && ( sendBuffer[ 1 ] < 0x80 || sendBuffer[ 2 ] == 4 || sendBuffer[ 2 ] == 3 ) )
 									tr0 = 0;
 								else
 									tr0++;
@@ -463,14 +469,14 @@ namespace ApplicationUploader
                 FileInfo fi;
                 try
                 {
-                    fs = new FileStream(file + ".bin", FileMode.Open);
+                    fs = new FileStream(file + ".bin", FileMode.Open, FileAccess.Read);
                     fi = new FileInfo(file + ".bin");
                 }
                 catch (Exception)
                 {
                     try
                     {
-                        fs = new FileStream(file + ".hex", FileMode.Open);
+                        fs = new FileStream(file + ".hex", FileMode.Open, FileAccess.Read);
                         fi = new FileInfo(file + ".hex");
                     }
 					catch (Exception)
@@ -771,10 +777,10 @@ namespace ApplicationUploader
 						}
 						sizeRestore += size - 3;
 						// Reading stops after the first block shorter than 126 registers, i.e.
-						// when the byte count is not 252.
+						// when the byte count is not 252. A failed read is sent again.
 						position += 126;
 					}
-					while( recvBuffer[ 2 ] / 2 == 126 );
+					while( size < 3 || recvBuffer[ 1 ] >= 0x80 || recvBuffer[ 2 ] / 2 == 126 );
 				}
 				// Only devices other than ELP07/09/10 get a refresh interval of 5, and only when
 				// the link mode isn't Local.
@@ -1005,14 +1011,14 @@ namespace ApplicationUploader
 				// without a message and total progress still moves to 6.
 				try
 				{
-					fs = new FileStream( textBoxPath.Text + "bacnetconf.bin", FileMode.Open );
+					fs = new FileStream( textBoxPath.Text + "bacnetconf.bin", FileMode.Open, FileAccess.Read );
 					fiBacnet = new FileInfo( textBoxPath.Text + "bacnetconf.bin" );
 				}
 				catch( Exception )
 				{
 					try
 					{
-						fs = new FileStream( textBoxPath.Text + "bacnetconf.hex", FileMode.Open );
+						fs = new FileStream( textBoxPath.Text + "bacnetconf.hex", FileMode.Open, FileAccess.Read );
 						fiBacnet = new FileInfo( textBoxPath.Text + "bacnetconf.hex" );
 					}
 					catch( Exception )
@@ -1114,13 +1120,13 @@ namespace ApplicationUploader
 				Invoke( updateLogInvoke, "Set PLC application version...\r\n" );
 				try
 				{
-					fs = new FileStream( textBoxPath.Text + "version.bin", FileMode.Open );
+					fs = new FileStream( textBoxPath.Text + "version.bin", FileMode.Open, FileAccess.Read );
 				}
 				catch( Exception )
 				{
 					try
 					{
-						fs = new FileStream( textBoxPath.Text + "version.hex", FileMode.Open );
+						fs = new FileStream( textBoxPath.Text + "version.hex", FileMode.Open, FileAccess.Read );
 					}
 					catch( Exception )
 					{
@@ -1239,14 +1245,14 @@ namespace ApplicationUploader
 					fiBacnet = null;
 					try
 					{
-						fs = new FileStream( textBoxPath.Text + "pngimg.bin", FileMode.Open );
+						fs = new FileStream( textBoxPath.Text + "pngimg.bin", FileMode.Open, FileAccess.Read );
 						fiBacnet = new FileInfo( textBoxPath.Text + "pngimg.bin" );
 					}
 					catch( Exception )
 					{
 						try
 						{
-							fs = new FileStream( textBoxPath.Text + "pngimg.hex", FileMode.Open );
+							fs = new FileStream( textBoxPath.Text + "pngimg.hex", FileMode.Open, FileAccess.Read );
 							fiBacnet = new FileInfo( textBoxPath.Text + "pngimg.hex" );
 						}
 						catch( Exception )
@@ -1272,6 +1278,8 @@ namespace ApplicationUploader
 								Invoke( showMessageInvoke, "PNG images upload error!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error );
 								break;
 						}
+						if( tries > 1 )
+							return false;
 					}
 					// The image hash is sent only after the image upload returned 0.
 					if (tries == 0)
