@@ -131,8 +131,9 @@ namespace CommunicationSettings
 
 			try
 			{
-				// wait form to be visible, with its window made (Mono shows it visible before)
-				while ( !this.Visible || !this.IsHandleCreated );
+				// wait form to be visible, with its window made and owned by the window thread (Mono
+				// shows it visible before, and has its handle before it knows that thread)
+				while ( !this.Visible || !this.InvokeRequired );
 
 				this.Invoke( updateInfo, new object[] { "Detecting..." } );
 
@@ -182,7 +183,7 @@ namespace CommunicationSettings
 
 						DetectedAddress = i;
 						this.Invoke( showMessage, new object[] { "Address detected as " + i.ToString( ), MessageBoxIcon.Information } );
-						DialogResult = DialogResult.OK;
+						this.Invoke( new MethodInvoker( ( ) => DialogResult = DialogResult.OK ) );
 
 						return;
 					}
@@ -193,14 +194,16 @@ namespace CommunicationSettings
 				this.Invoke( showMessage, new object[] { "Can't detect any address", MessageBoxIcon.Information } );
 				this.Invoke( updateInfo, new object[] { "" } );
 
-				DialogResult = DialogResult.OK;
+				this.Invoke( new MethodInvoker( ( ) => DialogResult = DialogResult.OK ) );
 			}
 			catch ( Exception exception )
 			{
+				// also when Escape aborted the scan
+				Connection.Close( );
 				this.Invoke( showMessage, new object[] { exception.Message, MessageBoxIcon.Error } );
 
 				// Cancel marks a failed scan; DetectedAddress is still -1 here.
-				DialogResult = DialogResult.Cancel;
+				this.Invoke( new MethodInvoker( ( ) => DialogResult = DialogResult.Cancel ) );
 			}
 		}
 		#endregion

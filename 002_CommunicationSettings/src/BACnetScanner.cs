@@ -196,8 +196,14 @@ namespace CommunicationSettings
             }
 
             // The finish callback runs whether the scan completed or an exception stopped it,
-            // because every exception is swallowed above.
-            bacNetForm.Invoke(bacNetFinish);
+            // because every exception is swallowed above. A form closed meanwhile takes none.
+            try
+            {
+                bacNetForm.Invoke(bacNetFinish);
+            }
+            catch(Exception)
+            {
+            }
         }
     }
 }

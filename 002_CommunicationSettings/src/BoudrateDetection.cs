@@ -131,8 +131,9 @@ namespace CommunicationSettings
 
 			try
 			{
-				// wait form to be visible, with its window made (Mono shows it visible before)
-				while ( !this.Visible || !this.IsHandleCreated );
+				// wait form to be visible, with its window made and owned by the window thread (Mono
+				// shows it visible before, and has its handle before it knows that thread)
+				while ( !this.Visible || !this.InvokeRequired );
 
 				this.Invoke( updateInfo, new object[] { "Detecting..." } );
 
@@ -187,7 +188,7 @@ namespace CommunicationSettings
 						Configuration.Current.SerialSpeed = oldSpeed;
 
 						this.Invoke( showMessage, new object[] { "Boudrate detected as " + BoudrateConst.BoudrateName[i], MessageBoxIcon.Information } );
-						DialogResult = DialogResult.OK;
+						this.Invoke( new MethodInvoker( ( ) => DialogResult = DialogResult.OK ) );
 
 						return;
 					}
@@ -198,14 +199,16 @@ namespace CommunicationSettings
 				this.Invoke( showMessage, new object[] { "Can't detect boudrate", MessageBoxIcon.Information } );
 				this.Invoke( updateInfo, new object[] { "" } );
 
-				DialogResult = DialogResult.OK;
+				this.Invoke( new MethodInvoker( ( ) => DialogResult = DialogResult.OK ) );
 			}
 			catch ( Exception exception )
 			{
+				// also when Escape aborted the scan
+				Connection.Close( );
 				Configuration.Current.SerialSpeed = oldSpeed;
 				this.Invoke( showMessage, new object[] { exception.Message, MessageBoxIcon.Error } );
 
-				DialogResult = DialogResult.Cancel;
+				this.Invoke( new MethodInvoker( ( ) => DialogResult = DialogResult.Cancel ) );
 			}
 		}
 		#endregion

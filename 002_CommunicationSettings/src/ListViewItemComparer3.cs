@@ -28,7 +28,7 @@ namespace CommunicationSettings
 		// Compare the items in the corresponding columns
 		public int Compare( object x, object y )
 		{
-			// Column 0 returns -1 for every pair, so it gives no ordering. Column 1 is compared as
+			// Column 0 returns 0 for every pair, so it gives no ordering. Column 1 is compared as
 			// integers, and int.Parse throws FormatException on non-numeric text. Other columns
 			// are compared as strings.
 			int returnVal = -1;
@@ -36,7 +36,7 @@ namespace CommunicationSettings
 			if ( col == 0 )
 			{
 				// Do nothing for column 0 (name)
-				returnVal = -1;
+				returnVal = 0;
 			}
 			else if ( col == 1 )
 			{

@@ -87,6 +87,7 @@ namespace CommunicationSettings
 			// 
 			// comboBoxBoudrate
 			// 
+			this.comboBoxBoudrate.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.comboBoxBoudrate.Location = new System.Drawing.Point(96, 8);
 			this.comboBoxBoudrate.Name = "comboBoxBoudrate";
 			this.comboBoxBoudrate.Size = new System.Drawing.Size(85, 21);
@@ -112,6 +113,7 @@ namespace CommunicationSettings
 			// 
 			// comboBoxSetBoudrate
 			// 
+			this.comboBoxSetBoudrate.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.comboBoxSetBoudrate.Location = new System.Drawing.Point(96, 40);
 			this.comboBoxSetBoudrate.Name = "comboBoxSetBoudrate";
 			this.comboBoxSetBoudrate.Size = new System.Drawing.Size(85, 21);
@@ -151,6 +153,7 @@ namespace CommunicationSettings
 			this.comboBoxSetMode.Items.AddRange(new object[] {
                                                                  "Modbus/WeldaRia",
                                                                  "BACnet MS/TP"});
+			this.comboBoxSetMode.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.comboBoxSetMode.Location = new System.Drawing.Point(96, 72);
 			this.comboBoxSetMode.Name = "comboBoxSetMode";
 			this.comboBoxSetMode.Size = new System.Drawing.Size(114, 21);
@@ -217,11 +220,11 @@ namespace CommunicationSettings
 
 		private void buttonSet_Click(object sender, System.EventArgs e)
 		{
+			byte oldSpeed = Configuration.Current.SerialSpeed;
 			try
 			{
-				byte oldSpeed = Configuration.Current.SerialSpeed;
 				// The port opens at the device's current speed. The saved value is restored right
-				// after ComOpen, so the configuration is left unchanged.
+				// after ComOpen, or when it throws, so the configuration is left unchanged.
 				Configuration.Current.SerialSpeed = (byte) comboBoxBoudrate.SelectedIndex;
 				bool opened = Connection.ComOpen( false );
 				Configuration.Current.SerialSpeed = oldSpeed;
@@ -234,6 +237,7 @@ namespace CommunicationSettings
 			}
 			catch ( Exception caught )
 			{
+				Configuration.Current.SerialSpeed = oldSpeed;
 				MessageBox.Show( this, caught.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error );
 				return;
 			}
